@@ -21,6 +21,26 @@ namespace DrareTia.Models
         [DataMember] public object Parameters { get; set; }
     }
 
+    /// <summary>
+    /// Commands the school server sends to a board.
+    /// </summary>
+    public enum RequestType
+    {
+        LockScreen,
+        UnlockScreen,
+        LockStatusUpdate,
+        NavigateWebPage,
+        LockPageRefresh,
+        LockPageRefreshEnabled,
+        ExitApplication,
+        Shutdown,
+        Restart,
+        Sleep,
+        Hibernate,
+        Lock,
+        Logoff
+    }
+
     [DataContract]
     public class SignalRResponse
     {

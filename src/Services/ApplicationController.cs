@@ -57,9 +57,12 @@ namespace DrareTia.Services
                 {
                     Console.WriteLine("[APP] First run detected, showing settings window");
                     var settingsWindow = new DrareTia.Views.SettingsWindow();
-                    // No owner window is passed, so the dialog runs standalone before the lock
-                    // window exists.
-                    await settingsWindow.ShowDialog(null);
+                    // No owner window exists before the lock window, and ShowDialog refuses a null
+                    // owner, so the window is shown on its own and its Closed event is awaited.
+                    var settingsClosed = new TaskCompletionSource();
+                    settingsWindow.Closed += (s, e) => settingsClosed.TrySetResult();
+                    settingsWindow.Show();
+                    await settingsClosed.Task;
                     
                     // Settings kaydedilmediyse exit
                     if (!settingsWindow.SettingsSaved)
@@ -138,7 +141,8 @@ namespace DrareTia.Services
                 // ✨ 3. SignalR client'ı TAMAMEN YENİDEN CREATE ET (NEW GUID ile)
                 Console.WriteLine("[APP] Recreating SignalRClient with new configuration...");
                 // A new instance is built because the client takes its configuration at
-                // construction; this one reads the new GuidPrivate.
+                // construction; this one reads the new GuidPrivate. The old one is stopped first.
+                await _signalRClient.DisconnectAsync();
                 _signalRClient = new SignalRClientService(_config);
                 
                 // Event'leri bağla
@@ -157,6 +161,7 @@ namespace DrareTia.Services
                     _signalRClient.SetLockWindow(_lockWindow);
                     Console.WriteLine("[APP] LockWindow reference restored to SignalR");
                 }
+                await _signalRClient.ConnectAsync();
                 
                 Console.WriteLine("[APP] SignalR client recreated with NEW GUID successfully");
                 _isRunning = true;

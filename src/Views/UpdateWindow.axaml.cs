@@ -26,6 +26,8 @@ namespace DrareTia.Views
         private TextBlock? _progressText;
         private ProgressBar? _downloadProgress;
         private StackPanel? _buttonPanel;
+        private Button? _updateButton;
+        private Button? _laterButton;
 
         /// <summary>
         /// Set only after a successful install. If the window closes any other way, such as from
