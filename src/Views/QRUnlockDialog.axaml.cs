@@ -209,8 +209,9 @@ public partial class QRUnlockDialog : Window
                 btn.Click += (s, e) =>
                 {
                     Console.WriteLine($"[QR UNLOCK] Button {num} clicked");
-                    // Stops the keypad at six digits, the length ValidateAndUnlock accepts.
-                    if (txtPIN.Text?.Length < 6)
+                    // Stops the keypad at six digits, the length ValidateAndUnlock accepts. The box
+                    // starts with no text, which counts as zero digits.
+                    if ((txtPIN.Text?.Length ?? 0) < 6)
                     {
                         txtPIN.Text += num.ToString();
                         // Only the digit count is logged, so the PIN itself never reaches the
