@@ -10,8 +10,12 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using DrareTia.Services;
+using DrareTia.Views;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -68,7 +72,7 @@ public static class TestHome
         var guid = Guid.NewGuid().ToString();
         var sections = JObject.FromObject(new
         {
-            Server = new { Address = "127.0.0.1", Port = serverPort },
+            Server = new { Address = "localhost", Port = serverPort },
             Board = new { GuidPrivate = guid, GuidCommon = "11111111-1111-1111-1111-111111111111", FirstRun = false, Registered = true, Description = "Test Tahtası" },
             WebServer = new { Enabled = false },
             Update = new { Enabled = false }
@@ -90,10 +94,12 @@ public static class TestHome
     /// <summary>
     /// Lets the UI thread run until the condition holds, or fails after ten seconds.
     /// </summary>
-    public static async Task WaitUntil(Func<bool> condition, string what)
+    public static Task WaitUntil(Func<bool> condition, string what) => WaitUntil(() => Task.FromResult(condition()), what);
+
+    public static async Task WaitUntil(Func<Task<bool>> condition, string what)
     {
         var watch = Stopwatch.StartNew();
-        while (!condition())
+        while (!await condition())
         {
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "Timed out waiting for: " + what);
             Dispatcher.UIThread.RunJobs();
@@ -140,4 +146,31 @@ public sealed class StandIn : IAsyncDisposable
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
+}
+
+/// <summary>
+/// The controller, control panel and lock window, joined as App joins them.
+/// </summary>
+public sealed class TestBoard
+{
+    public ApplicationController Controller { get; } = new ApplicationController();
+    public ControlPanel Panel { get; } = new ControlPanel();
+    public LockWindow Window { get; } = new LockWindow();
+
+    public TestBoard()
+    {
+        Window.SetReferences(Panel, Controller);
+        Controller.SetLockWindow(Window);
+        Panel.SetReferences(Window, Controller);
+        Window.Show();
+    }
+
+    public async Task StartAsync()
+    {
+        Assert.True(await Controller.InitializeAsync());
+        await Controller.StartAsync();
+    }
+
+    public static void Click(Window window, string buttonName) =>
+        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }
