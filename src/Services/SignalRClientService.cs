@@ -71,11 +71,7 @@ namespace DrareTia.Services
         /// </summary>
         public async Task ConnectAsync()
         {
-            if (_connection == null)
-            {
-                CreateConnection();
-            }
-
+            // The controller calls CreateConnection before any connect.
             if (_connection!.State == HubConnectionState.Connected)
             {
                 Console.WriteLine("[SIGNALR] Already connected");
