@@ -78,9 +78,13 @@ namespace DrareTia.Services
                     await Task.Delay(500);
                     
                     // A fresh ConfigurationService is created so the values written by the
-                    // settings window are read.
+                    // settings window are read, and the SignalR client is rebuilt on it.
                     _config = new ConfigurationService();
                     boardSettings = _config.GetSection<BoardSettings>("Board");
+                    _signalRClient = new SignalRClientService(_config);
+                    _signalRClient.Connected += OnSignalRConnected;
+                    _signalRClient.Disconnected += OnSignalRDisconnected;
+                    _signalRClient.CommandReceived += OnCommandReceived;
                     
                     Console.WriteLine($"[APP] Configuration reloaded - FirstRun: {boardSettings.FirstRun}, Registered: {boardSettings.Registered}, GuidPrivate: {boardSettings.GuidPrivate}");
                 }
@@ -141,7 +145,11 @@ namespace DrareTia.Services
                 // ✨ 3. SignalR client'ı TAMAMEN YENİDEN CREATE ET (NEW GUID ile)
                 Console.WriteLine("[APP] Recreating SignalRClient with new configuration...");
                 // A new instance is built because the client takes its configuration at
-                // construction; this one reads the new GuidPrivate. The old one is stopped first.
+                // construction; this one reads the new GuidPrivate. The old one is detached and
+                // stopped first.
+                _signalRClient.Connected -= OnSignalRConnected;
+                _signalRClient.Disconnected -= OnSignalRDisconnected;
+                _signalRClient.CommandReceived -= OnCommandReceived;
                 await _signalRClient.DisconnectAsync();
                 _signalRClient = new SignalRClientService(_config);
                 
@@ -170,6 +178,8 @@ namespace DrareTia.Services
             catch (Exception ex)
             {
                 Console.WriteLine("[APP] Reload error: " + ex.Message);
+                // A failed connect is retried as a dropped connection is.
+                OnSignalRDisconnected(ex);
                 return false;
             }
         }
@@ -267,9 +277,10 @@ namespace DrareTia.Services
             if (_isRunning)
             {
                 Console.WriteLine("[SIGNALR] Auto-reconnecting in 5 seconds...");
-                // Reconnects only while running. The task returned by ConnectAsync is not awaited,
-                // so a failed reconnect is not observed here.
-                Task.Delay(5000).ContinueWith(_ => _signalRClient.ConnectAsync());
+                // Reconnects only while running. A failed reconnect comes back here and is tried
+                // again.
+                Task.Delay(5000).ContinueWith(_ => _signalRClient.ConnectAsync()).Unwrap()
+                    .ContinueWith(t => OnSignalRDisconnected(t.Exception!.InnerException), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
@@ -358,11 +369,13 @@ namespace DrareTia.Services
                         break;
 
                     case RequestType.ExitApplication:
-                        // The web server and hub connection are stopped first, so no reconnect is
-                        // scheduled while the window closes.
+                        // The reply goes out before the hub connection is stopped. The web server
+                        // and hub connection are stopped before the window closes, so no reconnect
+                        // is scheduled meanwhile.
+                        if (request.TargetId == myGuidPrivate) await _signalRClient.SendResponseAsync(response);
                         await StopAsync();
                         _lockWindow?.Close();
-                        break;
+                        return;
 
                     case RequestType.Shutdown:
                         // The response is sent only after this returns, so a shutdown or restart

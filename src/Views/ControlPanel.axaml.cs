@@ -51,10 +51,11 @@ public partial class ControlPanel : Window
             var screen = this.Screens.Primary;
             if (screen != null)
             {
-                // For example, a 1920x1080 working area and a 280x230 panel give x = 1920-280-20 =
-                // 1620 and y = 1080-230-60 = 790.
-                var x = screen.WorkingArea.Width - (int)this.Width - 20;
-                var y = screen.WorkingArea.Height - (int)this.Height - 60;
+                // The working area is in pixels, so the panel's size is scaled to pixels too. For
+                // example, a 1920x1080 working area at 0,0 and a 280x230 panel at 100 percent give
+                // x = 1920-280-20 = 1620 and y = 1080-230-60 = 790.
+                var x = screen.WorkingArea.Right - (int)(this.Width * screen.Scaling) - 20;
+                var y = screen.WorkingArea.Bottom - (int)(this.Height * screen.Scaling) - 60;
                 this.Position = new PixelPoint(x, y);
             }
         };

@@ -87,8 +87,7 @@ namespace DrareTia.Views
                 return;
             }
 
-            // Only zero and negative values are rejected here; there is no upper bound check.
-            if (!int.TryParse(txtServerPort?.Text, out int port) || port <= 0)
+            if (!int.TryParse(txtServerPort?.Text, out int port) || port <= 0 || port > 65535)
             {
                 await ShowErrorAsync("Geçerli bir port numarası giriniz!");
                 return;
@@ -156,7 +155,8 @@ namespace DrareTia.Views
                 };
 
                 // A registration failure is only logged. The local settings below are still saved,
-                // so the board can work without the server.
+                // so the board can work without the server, but it stays unregistered and the
+                // settings window opens again at the next start.
                 bool registrationSuccess = false;
                 try
                 {
@@ -203,7 +203,7 @@ namespace DrareTia.Views
                 // SelectedIndex.
                 board.ClassLevel = cmbClassLevel?.SelectedIndex ?? 0;
                 board.FirstRun = false;
-                board.Registered = true;
+                board.Registered = registrationSuccess;
                 
                 Console.WriteLine($"[SETTINGS] BEFORE Save - GuidPrivate: {board.GuidPrivate}");
                 _config.Save("Board", board);
@@ -249,7 +249,7 @@ namespace DrareTia.Views
                 return;
             }
 
-            if (!int.TryParse(txtServerPort?.Text, out int port) || port <= 0)
+            if (!int.TryParse(txtServerPort?.Text, out int port) || port <= 0 || port > 65535)
             {
                 await ShowErrorAsync("Geçerli bir port numarası giriniz!");
                 return;

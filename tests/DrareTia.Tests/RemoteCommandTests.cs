@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -83,6 +84,26 @@ public class RemoteCommandTests
 
         await WaitForResponseAsync(server, await SendAsync(server, guid, "Restart"));
         Assert.Contains("systemctl reboot", File.ReadAllText(TestHome.CommandLog));
+        await board.Controller.StopAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task TheBoardReconnectsWhenTheServerIsBackAfterAFailedRetry()
+    {
+        var server = await StandIn.StartAsync();
+        var guid = TestHome.CreateRegistered(server.Port);
+        var board = new TestBoard();
+        await board.StartAsync();
+        var status = board.Window.FindControl<TextBlock>("txtConnectionStatus")!;
+
+        await server.DisposeAsync();
+        await TestHome.WaitUntil(() => status.Text == "○ Sunucu bağlantısı yok", "the disconnect");
+        // The first retry, five seconds after the disconnect, finds no server.
+        await Task.Delay(6500);
+        await using var restarted = await StandIn.StartAsync(server.Port);
+
+        await TestHome.WaitUntil(async () => (await restarted.BoardsAsync())["LockStatuses"]!.Any(s => (string)s["Guid"]! == guid), "the reconnect");
+        await WaitForResponseAsync(restarted, await SendAsync(restarted, guid, "LockStatusUpdate"));
         await board.Controller.StopAsync();
     }
 }

@@ -19,6 +19,11 @@ public class SettingsWindowTests
     {
         var window = new SettingsWindow();
         window.Show();
+        return Fill(window, address, port, mebCode, description);
+    }
+
+    private static SettingsWindow Fill(SettingsWindow window, string address, int port, string mebCode = "765432", string description = "10-B Tahtası")
+    {
         window.FindControl<TextBox>("txtServerAddress")!.Text = address;
         window.FindControl<TextBox>("txtServerPort")!.Text = port.ToString();
         window.FindControl<TextBox>("txtMebCode")!.Text = mebCode;
@@ -97,7 +102,41 @@ public class SettingsWindowTests
         Assert.Equal("Bilgi", title);
         Assert.Contains("Sunucuya kayıt yapılamadı", text);
         await TestHome.WaitUntil(() => offline.SettingsSaved, "the save");
-        Assert.True(new ConfigurationService().GetSection<BoardSettings>("Board").Registered);
+        var saved = new ConfigurationService();
+        Assert.Equal(closedPort, saved.GetSection<ServerSettings>("Server").Port);
+        Assert.False(saved.GetSection<BoardSettings>("Board").FirstRun);
+        // Not registered, so the next start opens the settings window again.
+        Assert.False(saved.GetSection<BoardSettings>("Board").Registered);
+    }
+
+    [AvaloniaFact]
+    public async Task FirstRunSaveConnectsTheBoardWithTheSavedServerAndGuid()
+    {
+        await using var server = await StandIn.StartAsync();
+        TestHome.Create(new { Server = new { Address = "localhost", Port = TestHome.FreePort() }, WebServer = new { Enabled = false }, Update = new { Enabled = false } });
+        SettingsWindow? settings = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<SettingsWindow>((window, _) => settings = window);
+        // Without file change notifications the settings read at start see the save only seconds
+        // later, so the board must connect through the settings it reads again.
+        Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "1");
+        try
+        {
+            var board = new TestBoard();
+            var initialize = board.Controller.InitializeAsync();
+            await TestHome.WaitUntil(() => settings != null, "the settings window");
+            TestBoard.Click(Fill(settings!, "localhost", server.Port), "btnSave");
+            Assert.Equal("Tahta başarıyla sunucuya kaydedildi!", (await DismissMessageAsync(settings!)).Text);
+            Assert.True(await initialize);
+            _ = board.Controller.StartAsync();
+
+            var guid = new ConfigurationService().GetSection<BoardSettings>("Board").GuidPrivate;
+            await TestHome.WaitUntil(async () => (await server.BoardsAsync())["LockStatuses"]!.Any(s => (string)s["Guid"]! == guid), "the board's lock status");
+            await board.Controller.StopAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", null);
+        }
     }
 
     [AvaloniaFact]

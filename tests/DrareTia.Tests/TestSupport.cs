@@ -124,9 +124,10 @@ public sealed class StandIn : IAsyncDisposable
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
     }
 
-    public static async Task<StandIn> StartAsync(params string[] options)
+    public static Task<StandIn> StartAsync(params string[] options) => StartAsync(TestHome.FreePort(), options);
+
+    public static async Task<StandIn> StartAsync(int port, params string[] options)
     {
-        var port = TestHome.FreePort();
         var app = stub::SchoolServer.SchoolServerApp.Build(new[] { "--urls", $"http://127.0.0.1:{port}" }.Concat(options).ToArray());
         await app.StartAsync();
         return new StandIn(app, port);
