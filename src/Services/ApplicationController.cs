@@ -31,7 +31,7 @@ namespace DrareTia.Services
             _signalRClient.Disconnected += OnSignalRDisconnected;
             _signalRClient.CommandReceived += OnCommandReceived;
             
-            // ✨ Ctrl+C ile kapatılmayı engelle
+            // Ctrl+C ile kapatılmayı engelle
             Console.CancelKeyPress += (s, e) =>
             {
                 // Always cancelled, so Ctrl+C never ends the process. Shutdown goes through
@@ -72,7 +72,6 @@ namespace DrareTia.Services
                         return false;
                     }
                     
-                    // ✨ SETTINGS SAVED - NEW CONFIG
                     Console.WriteLine("[APP] Settings saved, reloading configuration...");
                     // Gives the settings save time to reach disk before the file is read again.
                     await Task.Delay(500);
@@ -133,16 +132,16 @@ namespace DrareTia.Services
             {
                 Console.WriteLine("[APP] Reloading configuration...");
                 
-                // ✨ 1. Save tam tamamlanmasını garanti et
+                // Save tam tamamlanmasını garanti et
                 await Task.Delay(500);
                 
-                // ✨ 2. Configuration dosyasını yeniden load et
+                // Configuration dosyasını yeniden load et
                 _config = new ConfigurationService();
                 var boardSettings = _config.GetSection<BoardSettings>("Board");
                 
                 Console.WriteLine($"[APP] Configuration reloaded - FirstRun: {boardSettings.FirstRun}, Registered: {boardSettings.Registered}, GuidPrivate: {boardSettings.GuidPrivate}");
 
-                // ✨ 3. SignalR client'ı TAMAMEN YENİDEN CREATE ET (NEW GUID ile)
+                // SignalR client'ı TAMAMEN YENİDEN CREATE ET (NEW GUID ile)
                 Console.WriteLine("[APP] Recreating SignalRClient with new configuration...");
                 // A new instance is built because the client takes its configuration at
                 // construction; this one reads the new GuidPrivate. The old one is detached and
@@ -161,7 +160,7 @@ namespace DrareTia.Services
                 // Yeni connection create et
                 _signalRClient.CreateConnection();
                 
-                // ✨ 4. LockWindow ref'i tekrar SignalR'a ver
+                // LockWindow ref'i tekrar SignalR'a ver
                 if (_lockWindow != null)
                 {
                     // The new client starts without a window reference, so it is handed over again
@@ -200,18 +199,18 @@ namespace DrareTia.Services
                 Console.WriteLine("[APP] STARTING APPLICATION...");
                 Console.WriteLine("========================================");
                 
-                // ✨ 1. Window'un tamamen render olmasını bekle
+                // Window'un tamamen render olmasını bekle
                 Console.WriteLine("[APP] Waiting for window to fully render...");
                 // Fixed wait for the window to render before anything touches it.
                 await Task.Delay(500);
                 Console.WriteLine("[APP] ✓ Window render complete");
                 
-                // ✨ 2. Local web server'ı başlat
+                // Local web server'ı başlat
                 Console.WriteLine("[WEB] Starting local web server...");
                 await _webServer.StartAsync();
                 Console.WriteLine("[WEB] ✓ Web server started successfully");
                 
-                // ✨ 3. Lock window'unu LOCKED olarak initialize et (HEMEN SignalR'dan ÖNCE)
+                // Lock window'unu LOCKED olarak initialize et (HEMEN SignalR'dan ÖNCE)
                 if (_lockWindow != null)
                 {
                     // The screen is locked before the hub connection exists, so no remote command
@@ -220,12 +219,12 @@ namespace DrareTia.Services
                     Console.WriteLine("[LOCK] Screen set to LOCKED on startup (BEFORE SignalR)");
                 }
                 
-                // ✨ 4. SignalR'a connect et
+                // SignalR'a connect et
                 Console.WriteLine("[SIGNALR] Connecting to SignalR hub...");
                 await _signalRClient.ConnectAsync();
                 Console.WriteLine("[SIGNALR] ✓ SignalR connected successfully");
                 
-                // ✨ 5. SignalR'a initial lock status'ü gönder
+                // SignalR'a initial lock status'ü gönder
                 if (_lockWindow != null)
                 {
                     Console.WriteLine($"[APP] Force sending initial lock status: {_lockWindow.ScreenLocked}");
@@ -234,7 +233,7 @@ namespace DrareTia.Services
                     await SendLockStatusUpdateAsync(_lockWindow.ScreenLocked);
                 }
 
-                // ✨ 6. Lock page'ı yükle
+                // Lock page'ı yükle
                 Console.WriteLine("[UI] Loading lock page...");
                 _lockWindow?.NavigateToLockPage();
                 Console.WriteLine("[UI] ✓ Lock page loaded");
@@ -309,7 +308,7 @@ namespace DrareTia.Services
                     return;
                 }
                 
-                // ✨ MebCode filtering - deviceManagement'tan gönderilen MebCode ile kontrol et
+                // MebCode filtering - deviceManagement'tan gönderilen MebCode ile kontrol et
                 if (request.MebCode != boardSettings.MebCode && request.MebCode != long.MaxValue)
                 {
                     // A MebCode of long.MaxValue acts as a wildcard that matches any board.
@@ -356,7 +355,7 @@ namespace DrareTia.Services
                         break;
 
                     case RequestType.LockPageRefresh:
-                        // ✨ Geçerli lock page'i yenile
+                        // Geçerli lock page'i yenile
                         _lockWindow?.RefreshLockPage();
                         Console.WriteLine("[UI] Lock page refreshed");
                         break;
