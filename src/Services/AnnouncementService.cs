@@ -82,8 +82,7 @@ namespace DrareTia.Services
                 
                 foreach (Match titleMatch in titleMatches)
                 {
-                    var titleHtml = titleMatch.Groups[1].Value;
-                    var title = StripHtml(titleHtml).Trim();
+                    var title = StripHtml(titleMatch.Groups[1].Value).Trim();
                     
                     // Başlık sonrası pozisyonu al
                     int startIndex = titleMatch.Index + titleMatch.Length;
@@ -101,8 +100,7 @@ namespace DrareTia.Services
                     string content = "";
                     if (contentMatch.Success)
                     {
-                        var contentHtml = contentMatch.Groups[1].Value;
-                        content = StripHtml(contentHtml).Trim();
+                        content = StripHtml(contentMatch.Groups[1].Value).Trim();
                     }
                     
                     // Headings that are empty after tag stripping and trimming are dropped.
@@ -160,10 +158,7 @@ namespace DrareTia.Services
                 // back even when more headings exist.
                 foreach (Match match in matches.Take(10))
                 {
-                    var rawContent = match.Groups[1].Value;
-                    var title = StripHtml(rawContent);
-                    
-                    title = title.Trim();
+                    var title = StripHtml(match.Groups[1].Value).Trim();
                     // Titles of 5 characters or fewer are skipped here, unlike the primary path,
                     // which accepts any non-empty title.
                     if (!string.IsNullOrEmpty(title) && title.Length > 5)

@@ -56,7 +56,7 @@ namespace DrareTia.Services
                 if (boardSettings.FirstRun || !boardSettings.Registered)
                 {
                     Console.WriteLine("[APP] First run detected, showing settings window");
-                    var settingsWindow = new DrareTia.Views.SettingsWindow();
+                    var settingsWindow = new SettingsWindow();
                     // No owner window exists before the lock window, and ShowDialog refuses a null
                     // owner, so the window is shown on its own and its Closed event is awaited.
                     var settingsClosed = new TaskCompletionSource();

@@ -301,9 +301,7 @@ public class QRUnlockService
             throw new ArgumentException("Hash mismatch during PIN generation");
         }
 
-        var pin = CalculatePIN(timeBlock, boardDescription);
-
-        return pin;
+        return CalculatePIN(timeBlock, boardDescription);
     }
 
     /// <summary>
@@ -323,9 +321,7 @@ public class QRUnlockService
             // İlk 4 byte'ı al, 0-999999 aralığına normalize et
             var hashInt = Math.Abs(BitConverter.ToInt32(hashBytes, 0));
             // The remainder keeps the PIN within 0..999999, which always fits six digits.
-            var pin = hashInt % 1000000;
-
-            return pin;
+            return hashInt % 1000000;
         }
     }
 }

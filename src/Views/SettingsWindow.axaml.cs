@@ -346,7 +346,7 @@ namespace DrareTia.Views
             msgBox.Content = content;
 
             // Index 1 is the OK button, so this lookup depends on the order of Children above.
-            var okButton = ((StackPanel)content).Children[1] as Button;
+            var okButton = content.Children[1] as Button;
             if (okButton != null)
             {
                 okButton.Click += (s, e) => msgBox.Close();
