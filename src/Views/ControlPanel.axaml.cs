@@ -1,9 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using DrareTia.Services;
 using DrareTia.Models;
